@@ -146,7 +146,7 @@ namespace DPUruNet
                     // A single byte goes into the high slot of a two-byte array, so after the swap
                     // it is read as a 16-bit value from 0 to 255. For example, 0xC8 gives 200.
                     tmp = new byte[2];
-                    System.Buffer.BlockCopy(bytes, index, tmp, 1, 1);
+                    global::System.Buffer.BlockCopy(bytes, index, tmp, 1, 1);
                     if (BitConverter.IsLittleEndian)
                         ReverseBytes(tmp);
                     // Two-byte values are read as signed Int16. For example, 0xFF 0xFE gives -2,
@@ -154,13 +154,13 @@ namespace DPUruNet
                     return BitConverter.ToInt16(tmp, 0);
                 case 2:
                     tmp = new byte[2];
-                    System.Buffer.BlockCopy(bytes, index, tmp, 0, numbytes);
+                    global::System.Buffer.BlockCopy(bytes, index, tmp, 0, numbytes);
                     if (BitConverter.IsLittleEndian)
                         ReverseBytes(tmp);
                     return BitConverter.ToInt16(tmp, 0);
                 case 4:
                     tmp = new byte[4];
-                    System.Buffer.BlockCopy(bytes, index, tmp, 0, numbytes);
+                    global::System.Buffer.BlockCopy(bytes, index, tmp, 0, numbytes);
                     if (BitConverter.IsLittleEndian)
                         ReverseBytes(tmp);
                     return BitConverter.ToInt32(tmp, 0);

@@ -57,7 +57,7 @@ namespace DPUruNet
                     // freed unallocated.
                     if (intPtr != IntPtr.Zero)
                     {
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                        global::System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
                         intPtr = IntPtr.Zero;
                     }
                 }
@@ -110,7 +110,7 @@ namespace DPUruNet
                 {
                     if (intPtr != IntPtr.Zero)
                     {
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                        global::System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
                         intPtr = IntPtr.Zero;
                     }
                 }

@@ -186,7 +186,7 @@ namespace DPUruNet
                     // back with whatever Fid was built.
                     return new CaptureResult(result, capResults.quality, capResults.score, capturedFid);
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     // Any exception closes the reader. Later calls on this object return
                     // DP_INVALID_DEVICE until it is opened again.
@@ -351,7 +351,7 @@ namespace DPUruNet
                     this.captureSize = 0;
                     return NativeMethods.dpfpdd_cancel(m_handle.DangerousGetHandle());
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -382,7 +382,7 @@ namespace DPUruNet
                 {
                     return NativeMethods.dpfpdd_start_stream(m_handle.DangerousGetHandle());
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -429,7 +429,7 @@ namespace DPUruNet
                     this.captureSize = 0;
                     return NativeMethods.dpfpdd_stop_stream(m_handle.DangerousGetHandle());
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -473,9 +473,9 @@ namespace DPUruNet
 
                 // The name is passed to the native open call as a NUL-terminated UTF-8 string in
                 // unmanaged memory.
-                IntPtr name = System.Runtime.InteropServices.Marshal.AllocHGlobal(m_description.Name.Length + 1);
+                IntPtr name = global::System.Runtime.InteropServices.Marshal.AllocHGlobal(m_description.Name.Length + 1);
 
-                byte[] nameArray = System.Text.Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name.Substring(0, m_description.Name.Length)));
+                byte[] nameArray = global::System.Text.Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name.Substring(0, m_description.Name.Length)));
                 Marshal.Copy(nameArray, 0, name, nameArray.Length);
 
                 Constants.ResultCode result = NativeMethods.DpfpddOpenExt(name, priority, ref m_handle);
@@ -507,7 +507,7 @@ namespace DPUruNet
                     result = GetDeviceCapabilities();
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -537,7 +537,8 @@ namespace DPUruNet
                     if (result.Equals(Constants.ResultCode.DP_SUCCESS))
                     {
                         // convert unmanaged array to managed array
-                        int[] resolutions = new int[deviceCapabilities.resolutions.Length];
+                        // Only the first resolution_cnt entries hold resolutions.
+                        int[] resolutions = new int[deviceCapabilities.resolution_cnt];
                         for (int i = 0; i < resolutions.Length; i++)
                         {
                             resolutions[i] = deviceCapabilities.resolutions[i];
@@ -558,7 +559,7 @@ namespace DPUruNet
                     }
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -632,7 +633,7 @@ namespace DPUruNet
                     t.TraceResult((int)result);
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -671,7 +672,7 @@ namespace DPUruNet
                     t.TraceResult((int)result);
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -704,7 +705,7 @@ namespace DPUruNet
                     t.TraceResult((int)result);
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -741,7 +742,7 @@ namespace DPUruNet
                     t.TraceResult((int)result);
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {
@@ -777,7 +778,7 @@ namespace DPUruNet
                     t.TraceResult((int)result);
                     return result;
                 }
-                catch (System.Exception ex)
+                catch (global::System.Exception ex)
                 {
                     if (m_handle != null)
                     {

@@ -20,6 +20,23 @@ namespace DPUruNet
         public SDKException(Constants.ResultCode result, string message, Exception innerException)
             : base(string.Format("{0}:  {1}", result.ToString(), message), innerException)
         {}
+
+        /// <summary>
+        /// Initializes an instance of a <see cref="SDKException"/> with a result code only.
+        /// </summary>
+        /// <param name="result"><see cref="Constants.ResultCode"/></param>
+        public SDKException(Constants.ResultCode result)
+            : this(result, string.Empty, null)
+        {}
+
+        /// <summary>
+        /// Initializes an instance of a <see cref="SDKException"/> with a result code and a message.
+        /// </summary>
+        /// <param name="result"><see cref="Constants.ResultCode"/></param>
+        /// <param name="message">A sensible message indicating the purpose of this exception to client.</param>
+        public SDKException(Constants.ResultCode result, string message)
+            : this(result, message, null)
+        {}
         #endregion
     }
     #endregion
