@@ -5,10 +5,18 @@
  * are ANSI 378 / ISO 19794-2 records (the engine's own DP_REGISTRATION and DP_VERIFICATION
  * formats use the ANSI layout), and a compare aligns two minutia sets and turns the share that
  * pair up into a dissimilarity score.
+ *
+ * Compression: PNG is real PNG through libpng. WSQ is NOT the FBI/NIST WSQ codec, which is outside
+ * what a stand-in does: COMPRESSION_WSQ_NIST gives the stand-in's own frame, a small header
+ * (magic, width, height, dpi, quantization step) and the pixel values divided by the step,
+ * deflated with zlib. Quality: NFIQ is the stand-in's own measure of ridge area and contrast on
+ * the NFIQ scale, 1 (best) to 5 (worst), 0 for an image with no print.
  */
 #include <math.h>
+#include <png.h>
 #include <stdlib.h>
 #include <string.h>
+#include <zlib.h>
 #include "native.h"
 
 #define FMD_DP_REGISTRATION 1
@@ -589,6 +597,14 @@ int32_t dpfj_identify(int32_t format1, const unsigned char *fmd1, int32_t size1,
     return rc;
 }
 
+/* The stand-in has a single engine, which every call uses; selecting leaves it in place. */
+int32_t dpfj_select_engine(void *dev, int32_t engine)
+{
+    (void)dev;
+    (void)engine;
+    return DP_SUCCESS;
+}
+
 /* ---- enrollment ---- */
 
 static struct {
@@ -743,4 +759,389 @@ int32_t dpfj_dp_fid_convert(const unsigned char *fid_in, int32_t size_in, int32_
     }
     *size_out = needed;
     return DP_SUCCESS;
+}
+
+/* ---- compression ---- */
+
+#define COMPRESSION_WSQ_NIST 1
+#define COMPRESSION_PNG 3
+#define FID_COMPRESSION_WSQ 2
+#define FID_COMPRESSION_PNG 5
+#define WSQ_HEADER 11
+
+typedef struct { unsigned char *data; size_t size, cap; } buffer;
+
+static int append(buffer *b, const void *data, size_t n)
+{
+    if (b->size + n > b->cap) {
+        size_t cap = (b->size + n) * 2;
+        unsigned char *more = realloc(b->data, cap);
+        if (more == NULL)
+            return -1;
+        b->data = more;
+        b->cap = cap;
+    }
+    memcpy(b->data + b->size, data, n);
+    b->size += n;
+    return 0;
+}
+
+/* Between start and finish; the targets (<= 0: none) and the output of the last call. */
+static struct {
+    int started, bitrate_x100, bitrate_tolerance, size, size_tolerance;
+    buffer out;
+} compression;
+
+int32_t dpfj_start_compression(void)
+{
+    compression.started = 1;
+    return DP_SUCCESS;
+}
+
+int32_t dpfj_finish_compression(void)
+{
+    free(compression.out.data);
+    memset(&compression, 0, sizeof compression);
+    return DP_SUCCESS;
+}
+
+int32_t dpfj_set_wsq_bitrate(int32_t bitrate_x100, int32_t tolerance)
+{
+    if (bitrate_x100 <= 0 && bitrate_x100 != -1)
+        return DP_INVALID_PARAMETER;
+    compression.bitrate_x100 = bitrate_x100;
+    compression.bitrate_tolerance = tolerance > 0 ? tolerance : 0;
+    return DP_SUCCESS;
+}
+
+int32_t dpfj_set_wsq_size(int32_t size, int32_t tolerance)
+{
+    if (size <= 0 && size != -1)
+        return DP_INVALID_PARAMETER;
+    compression.size = size;
+    compression.size_tolerance = tolerance > 0 ? tolerance : 0;
+    return DP_SUCCESS;
+}
+
+static void png_append(png_structp png, png_bytep data, png_size_t n)
+{
+    if (append(png_get_io_ptr(png), data, n) != 0)
+        png_error(png, "out of memory");
+}
+
+static void png_flush(png_structp png)
+{
+    (void)png;
+}
+
+/* Appends 8-bit gray pixels as a PNG file to out; 0 on success. */
+static int png_encode(const unsigned char *pixels, int w, int h, int dpi, buffer *out)
+{
+    png_structp png = png_create_write_struct(PNG_LIBPNG_VER_STRING, NULL, NULL, NULL);
+    png_infop info = png != NULL ? png_create_info_struct(png) : NULL;
+    if (info == NULL || setjmp(png_jmpbuf(png))) {
+        png_destroy_write_struct(&png, &info);
+        return -1;
+    }
+    png_set_write_fn(png, out, png_append, png_flush);
+    png_set_IHDR(png, info, w, h, 8, PNG_COLOR_TYPE_GRAY, PNG_INTERLACE_NONE, PNG_COMPRESSION_TYPE_DEFAULT, PNG_FILTER_TYPE_DEFAULT);
+    if (dpi > 0)
+        png_set_pHYs(png, info, (png_uint_32)lround(dpi / 0.0254), (png_uint_32)lround(dpi / 0.0254), PNG_RESOLUTION_METER);
+    png_write_info(png, info);
+    for (int y = 0; y < h; y++)
+        png_write_row(png, pixels + (size_t)y * w);
+    png_write_end(png, NULL);
+    png_destroy_write_struct(&png, &info);
+    return 0;
+}
+
+typedef struct { const unsigned char *p; size_t size, at; } source;
+
+static void png_take(png_structp png, png_bytep data, png_size_t n)
+{
+    source *s = png_get_io_ptr(png);
+    if (s->at + n > s->size)
+        png_error(png, "truncated");
+    memcpy(data, s->p + s->at, n);
+    s->at += n;
+}
+
+/* Decodes an 8-bit gray PNG file into *pixels (malloc'd); 0 on success. */
+static int png_decode(const unsigned char *p, size_t size, unsigned char **pixels, int *w, int *h, int *dpi)
+{
+    source s = { p, size, 0 };
+    unsigned char *volatile image = NULL;
+    png_uint_32 x_ppm, y_ppm;
+    int unit;
+    if (p == NULL || size < 8 || png_sig_cmp(p, 0, 8) != 0)
+        return -1;
+    png_structp png = png_create_read_struct(PNG_LIBPNG_VER_STRING, NULL, NULL, NULL);
+    png_infop info = png != NULL ? png_create_info_struct(png) : NULL;
+    if (info == NULL || setjmp(png_jmpbuf(png))) {
+        png_destroy_read_struct(&png, &info, NULL);
+        free(image);
+        return -1;
+    }
+    png_set_read_fn(png, &s, png_take);
+    png_read_info(png, info);
+    if (png_get_bit_depth(png, info) != 8 || png_get_color_type(png, info) != PNG_COLOR_TYPE_GRAY
+        || png_get_interlace_type(png, info) != PNG_INTERLACE_NONE)
+        png_error(png, "not 8-bit gray");
+    *w = (int)png_get_image_width(png, info);
+    *h = (int)png_get_image_height(png, info);
+    *dpi = png_get_pHYs(png, info, &x_ppm, &y_ppm, &unit) && unit == PNG_RESOLUTION_METER ? (int)lround(x_ppm * 0.0254) : 0;
+    if ((image = malloc((size_t)*w * *h)) == NULL)
+        png_error(png, "out of memory");
+    for (int y = 0; y < *h; y++)
+        png_read_row(png, image + (size_t)y * *w, NULL);
+    png_read_end(png, NULL);
+    png_destroy_read_struct(&png, &info, NULL);
+    *pixels = image;
+    return 0;
+}
+
+/* Appends the stand-in's WSQ frame of the pixels with quantization step to out; 0 on success. */
+static int frame_encode(const unsigned char *pixels, int w, int h, int dpi, int step, buffer *out)
+{
+    size_t n = (size_t)w * h;
+    uLongf packed = compressBound(n);
+    unsigned char header[WSQ_HEADER], *divided = malloc(n), *deflated = malloc(packed);
+    int rc = -1;
+    if (divided != NULL && deflated != NULL) {
+        for (size_t i = 0; i < n; i++)
+            divided[i] = (unsigned char)(pixels[i] / step);
+        memcpy(header, "SWSQ", 4);
+        put(header + 4, (uint32_t)w, 2);
+        put(header + 6, (uint32_t)h, 2);
+        put(header + 8, (uint32_t)dpi, 2);
+        header[10] = (unsigned char)step;
+        if (compress2(deflated, &packed, divided, n, Z_BEST_COMPRESSION) == Z_OK
+            && append(out, header, WSQ_HEADER) == 0 && append(out, deflated, packed) == 0)
+            rc = 0;
+    }
+    free(divided);
+    free(deflated);
+    return rc;
+}
+
+/* Whether the frame just written meets the targets set. */
+static int meets_targets(size_t written, int w, int h)
+{
+    return (compression.bitrate_x100 <= 0
+               || written * 8.0 * 100 / ((double)w * h) <= compression.bitrate_x100 + compression.bitrate_tolerance)
+        && (compression.size <= 0 || written <= (size_t)compression.size + compression.size_tolerance);
+}
+
+/*
+ * With no target the step is 1 (lossless); with one, the smallest step whose output meets it,
+ * found by halving the range since the output shrinks as the step grows (255 when none does).
+ */
+static int wsq_encode(const unsigned char *pixels, int w, int h, int dpi, buffer *out)
+{
+    size_t start = out->size;
+    int low = 1, high = 255;                /* low fails; high meets, or is the last resort */
+    if (frame_encode(pixels, w, h, dpi, 1, out) != 0)
+        return -1;
+    if (meets_targets(out->size - start, w, h))
+        return 0;
+    while (high - low > 1) {
+        int step = (low + high) / 2;
+        out->size = start;
+        if (frame_encode(pixels, w, h, dpi, step, out) != 0)
+            return -1;
+        if (meets_targets(out->size - start, w, h))
+            high = step;
+        else
+            low = step;
+    }
+    out->size = start;
+    return frame_encode(pixels, w, h, dpi, high, out);
+}
+
+/* Decodes the stand-in's WSQ frame into *pixels (malloc'd), multiplying back by the step; 0 on success. */
+static int wsq_decode(const unsigned char *p, size_t size, unsigned char **pixels, int *w, int *h, int *dpi)
+{
+    if (p == NULL || size < WSQ_HEADER || memcmp(p, "SWSQ", 4) != 0 || p[10] == 0)
+        return -1;
+    *w = (int)get(p + 4, 2);
+    *h = (int)get(p + 6, 2);
+    *dpi = (int)get(p + 8, 2);
+    uLongf n = (uLongf)*w * *h;
+    unsigned char *image = malloc(n > 0 ? n : 1);
+    if (image == NULL || uncompress(image, &n, p + WSQ_HEADER, size - WSQ_HEADER) != Z_OK || n != (uLongf)*w * *h) {
+        free(image);
+        return -1;
+    }
+    for (uLongf i = 0; i < n; i++)
+        image[i] = (unsigned char)(image[i] * p[10]);
+    *pixels = image;
+    return 0;
+}
+
+static int encode(int32_t alg, const unsigned char *pixels, int w, int h, int dpi, buffer *out)
+{
+    return alg == COMPRESSION_PNG ? png_encode(pixels, w, h, dpi, out) : wsq_encode(pixels, w, h, dpi, out);
+}
+
+static int decode(int32_t alg, const unsigned char *p, size_t size, unsigned char **pixels, int *w, int *h, int *dpi)
+{
+    return alg == COMPRESSION_PNG ? png_decode(p, size, pixels, w, h, dpi) : wsq_decode(p, size, pixels, w, h, dpi);
+}
+
+/* DP_SUCCESS when a compress or expand call with algorithm alg may run now; the last output is dropped. */
+static int32_t begin_processing(int32_t alg)
+{
+    if (!compression.started)
+        return DP_FAILURE;
+    if (alg != COMPRESSION_PNG && alg != COMPRESSION_WSQ_NIST)
+        return DP_INVALID_PARAMETER;
+    compression.out.size = 0;
+    return DP_SUCCESS;
+}
+
+int32_t dpfj_compress_raw(const unsigned char *data, int32_t size, int32_t width, int32_t height, int32_t dpi,
+    int32_t bpp, int32_t alg)
+{
+    int32_t rc = begin_processing(alg);
+    if (rc != DP_SUCCESS)
+        return rc;
+    if (data == NULL || width <= 0 || height <= 0 || bpp != 8 || size < width * height)
+        return DP_INVALID_PARAMETER;
+    return encode(alg, data, width, height, dpi, &compression.out) == 0 ? DP_SUCCESS : DP_FAILURE;
+}
+
+int32_t dpfj_expand_raw(const unsigned char *data, int32_t size, int32_t alg, int32_t *width, int32_t *height,
+    int32_t *dpi, int32_t *bpp)
+{
+    unsigned char *pixels;
+    int w, h, d;
+    int32_t rc = begin_processing(alg);
+    if (rc != DP_SUCCESS)
+        return rc;
+    if (width == NULL || height == NULL || dpi == NULL || bpp == NULL)
+        return DP_INVALID_PARAMETER;
+    if (decode(alg, data, size, &pixels, &w, &h, &d) != 0)
+        return DP_FAILURE;
+    rc = append(&compression.out, pixels, (size_t)w * h) == 0 ? DP_SUCCESS : DP_FAILURE;
+    free(pixels);
+    *width = w;
+    *height = h;
+    *dpi = d;
+    *bpp = 8;
+    return rc;
+}
+
+/*
+ * Rewrites an image record view by view: compressing, uncompressed 8-bit pixels become the
+ * codec's data under compression code 2 (WSQ) or 5 (PNG); expanding reverses it. The header is
+ * kept, with the record and view lengths updated.
+ */
+static int32_t process_fid(int32_t format, const unsigned char *fid, int32_t size, int32_t alg, int expand)
+{
+    fid_view v;
+    int code = alg == COMPRESSION_PNG ? FID_COMPRESSION_PNG : FID_COMPRESSION_WSQ;
+    int32_t rc = begin_processing(alg);
+    if (rc == DP_SUCCESS)
+        rc = parse_fid(format, fid, size, 0, &v);
+    if (rc == DP_SUCCESS && (v.bpp != 8 || v.compression != (expand ? code : 0)))
+        rc = DP_INVALID_FID;
+    if (rc != DP_SUCCESS)
+        return rc;
+    buffer *out = &compression.out;
+    if (append(out, fid, v.header) != 0)
+        rc = DP_FAILURE;
+    else
+        out->data[29 + v.header - 32] = (unsigned char)(expand ? 0 : code);
+    for (int i = 0; rc == DP_SUCCESS && parse_fid(format, fid, size, i, &v) == DP_SUCCESS; i++) {
+        size_t at = out->size;
+        unsigned char *pixels = NULL;
+        int w = v.width, h = v.height, dpi;
+        if (append(out, fid + v.offset, 14) != 0) {
+            rc = DP_FAILURE;
+        } else if (expand) {
+            rc = decode(alg, v.pixels, v.length - 14, &pixels, &w, &h, &dpi) != 0 || w != v.width || h != v.height ? DP_INVALID_FID
+                : append(out, pixels, (size_t)w * h) != 0 ? DP_FAILURE : DP_SUCCESS;
+            free(pixels);
+        } else if (encode(alg, v.pixels, w, h, v.dpi, out) != 0) {
+            rc = DP_FAILURE;
+        }
+        if (rc == DP_SUCCESS)
+            put(out->data + at, (uint32_t)(out->size - at), 4);
+    }
+    if (rc == DP_SUCCESS)
+        put(out->data + 8, (uint32_t)out->size, 6);
+    else
+        out->size = 0;
+    return rc;
+}
+
+int32_t dpfj_compress_fid(int32_t format, const unsigned char *fid, int32_t size, int32_t alg)
+{
+    return process_fid(format, fid, size, alg, 0);
+}
+
+int32_t dpfj_expand_fid(int32_t format, const unsigned char *fid, int32_t size, int32_t alg)
+{
+    return process_fid(format, fid, size, alg, 1);
+}
+
+/* The last call's output: DP_MORE_DATA and its size when given no buffer, then a copy. */
+int32_t dpfj_get_processed_data(unsigned char *data, int32_t *size)
+{
+    if (size == NULL)
+        return DP_INVALID_PARAMETER;
+    if (!compression.started || compression.out.size == 0)
+        return DP_FAILURE;
+    *size = (int32_t)compression.out.size;
+    if (data == NULL)
+        return DP_MORE_DATA;
+    memcpy(data, compression.out.data, compression.out.size);
+    return DP_SUCCESS;
+}
+
+/* ---- quality ---- */
+
+/*
+ * The stand-in's NFIQ: 0 when no block shows ridges, else from the share of the image's blocks
+ * that show ridge contrast times how strong that contrast is (full at a deviation of 64):
+ * 1 (best) at half the image or more, down to 5.
+ */
+static int32_t nfiq(const unsigned char *pixels, int w, int h, int32_t alg, int32_t *score)
+{
+    int bw = w / BLOCK, bh = h / BLOCK;
+    if (score == NULL || (alg != 0 && alg != 1) || bw <= 0 || bh <= 0)
+        return DP_INVALID_PARAMETER;
+    int *mask = malloc(sizeof *mask * bw * bh);
+    if (mask == NULL)
+        return DP_FAILURE;
+    int blocks = ridge_blocks(pixels, w, h, mask);
+    double contrast = 0;
+    for (int i = 0; i < bw * bh; i++)
+        contrast += mask[i];
+    free(mask);
+    if (blocks == 0) {
+        *score = 0;
+        return DP_SUCCESS;
+    }
+    double value = (double)blocks / (bw * bh) * fmin(1.0, contrast / blocks / 64.0);
+    *score = value >= 0.5 ? 1 : value >= 0.35 ? 2 : value >= 0.2 ? 3 : value >= 0.1 ? 4 : 5;
+    return DP_SUCCESS;
+}
+
+int32_t dpfj_quality_nfiq_from_fid(int32_t format, const unsigned char *fid, int32_t size, int32_t view, int32_t alg, int32_t *score)
+{
+    fid_view v;
+    int32_t rc = parse_fid(format, fid, size, view, &v);
+    if (rc == DP_SUCCESS && (v.compression != 0 || v.bpp != 8))
+        rc = DP_INVALID_FID;
+    return rc != DP_SUCCESS ? rc : nfiq(v.pixels, v.width, v.height, alg, score);
+}
+
+int32_t dpfj_quality_nfiq_from_raw(const unsigned char *data, int32_t size, int32_t width, int32_t height, int32_t dpi,
+    int32_t bpp, int32_t alg, int32_t *score)
+{
+    (void)dpi;
+    if (data == NULL || width <= 0 || height <= 0 || bpp != 8 || size < width * height)
+        return DP_INVALID_PARAMETER;
+    return nfiq(data, width, height, alg, score);
 }

@@ -23,7 +23,7 @@
 #define FID_ANSI 0x001B0401
 #define FID_ISO 0x01010007
 
-static inline void put(unsigned char *p, uint32_t value, int bytes)
+static inline void put(unsigned char *p, uint64_t value, int bytes)
 {
     for (int i = 0; i < bytes; i++)
         p[i] = (unsigned char)(value >> (8 * (bytes - 1 - i)));

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using DPUruNet.Constants;
 using Xunit;
@@ -93,6 +94,8 @@ namespace DPUruNet.Tests
             Assert.Equal(ResultCode.DP_SUCCESS, result.ResultCode);
             Assert.Equal(CaptureQuality.DP_QUALITY_GOOD, result.Quality);
             Assert.InRange(result.Score, 1, 100);
+            byte[] record = result.Data.Bytes;
+            Assert.Equal(record.Length, record.Skip(8).Take(6).Aggregate(0L, (length, b) => length << 8 | b));
             Fid.Fiv view = Assert.Single(result.Data.Views);
             Assert.Equal(Prints.SensorWidth, view.Width);
             Assert.Equal(Prints.SensorHeight, view.Height);
