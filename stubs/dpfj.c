@@ -786,9 +786,12 @@ static int append(buffer *b, const void *data, size_t n)
     return 0;
 }
 
-/* Between start and finish; the targets (<= 0: none) and the output of the last call. */
+typedef struct { int value, tolerance; } target;   /* value <= 0: none */
+
+/* Between start and finish; the WSQ targets and the output of the last call. */
 static struct {
-    int started, bitrate_x100, bitrate_tolerance, size, size_tolerance;
+    int started;
+    target bitrate_x100, size;
     buffer out;
 } compression;
 
@@ -805,22 +808,23 @@ int32_t dpfj_finish_compression(void)
     return DP_SUCCESS;
 }
 
+/* Sets a target; -1 clears it. */
+static int32_t set_target(target *t, int32_t value, int32_t tolerance)
+{
+    if (value <= 0 && value != -1)
+        return DP_INVALID_PARAMETER;
+    *t = (target){ value, tolerance > 0 ? tolerance : 0 };
+    return DP_SUCCESS;
+}
+
 int32_t dpfj_set_wsq_bitrate(int32_t bitrate_x100, int32_t tolerance)
 {
-    if (bitrate_x100 <= 0 && bitrate_x100 != -1)
-        return DP_INVALID_PARAMETER;
-    compression.bitrate_x100 = bitrate_x100;
-    compression.bitrate_tolerance = tolerance > 0 ? tolerance : 0;
-    return DP_SUCCESS;
+    return set_target(&compression.bitrate_x100, bitrate_x100, tolerance);
 }
 
 int32_t dpfj_set_wsq_size(int32_t size, int32_t tolerance)
 {
-    if (size <= 0 && size != -1)
-        return DP_INVALID_PARAMETER;
-    compression.size = size;
-    compression.size_tolerance = tolerance > 0 ? tolerance : 0;
-    return DP_SUCCESS;
+    return set_target(&compression.size, size, tolerance);
 }
 
 static void png_append(png_structp png, png_bytep data, png_size_t n)
@@ -927,9 +931,9 @@ static int frame_encode(const unsigned char *pixels, int w, int h, int dpi, int 
 /* Whether the frame just written meets the targets set. */
 static int meets_targets(size_t written, int w, int h)
 {
-    return (compression.bitrate_x100 <= 0
-               || written * 8.0 * 100 / ((double)w * h) <= compression.bitrate_x100 + compression.bitrate_tolerance)
-        && (compression.size <= 0 || written <= (size_t)compression.size + compression.size_tolerance);
+    target bitrate = compression.bitrate_x100, size = compression.size;
+    return (bitrate.value <= 0 || written * 8.0 * 100 / ((double)w * h) <= bitrate.value + bitrate.tolerance)
+        && (size.value <= 0 || written <= (size_t)size.value + size.tolerance);
 }
 
 /*
