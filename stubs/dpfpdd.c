@@ -273,17 +273,41 @@ static int valid_parms(const DPFPDD_CAPTURE_PARAM *parms)
     return parms != NULL && (parms->image_fmt == FID_ANSI || parms->image_fmt == FID_ISO) && parms->image_res == SENSOR_DPI;
 }
 
+static void begin_capture(handle *h)
+{
+    h->pending = 1;
+    h->users++;
+}
+
+/*
+ * Writes the reader's frame now, the finger's image or white without one, as a record to out
+ * and fills result. DP_DEVICE_FAILURE when the finger's image cannot be read.
+ */
+static int32_t take_frame(handle *h, int32_t format, int finger, DPFPDD_CAPTURE_RESULT *result, unsigned char *out)
+{
+    unsigned char *frame = malloc(SENSOR_WIDTH * SENSOR_HEIGHT);
+    int32_t rc = DP_SUCCESS;
+    if (frame == NULL) {
+        rc = DP_FAILURE;
+    } else if (finger && read_frame(h->reader, frame) != 0) {
+        rc = DP_DEVICE_FAILURE;
+    } else {
+        if (!finger)
+            memset(frame, 255, SENSOR_WIDTH * SENSOR_HEIGHT);
+        int score = finger ? frame_score(frame) : 0;
+        write_record(format, frame, score, out);
+        fill_result(result, finger, finger ? QUALITY_GOOD : QUALITY_NO_FINGER, score);
+    }
+    free(frame);
+    return rc;
+}
+
 /*
  * Waits, with the lock held, until the reader's finger is present, the timeout (ms, -1 forever)
  * passes or a cancel comes, then fills result and, with a finger, the record in out. The caller
  * has marked the capture pending (begin_capture); this ends it.
  * Returns DP_SUCCESS, or DP_DEVICE_FAILURE when the finger's image cannot be read.
  */
-static void begin_capture(handle *h)
-{
-    h->pending = 1;
-    h->users++;
-}
 
 static int32_t wait_finger(handle *h, int32_t format, int32_t timeout, DPFPDD_CAPTURE_RESULT *result, unsigned char *out)
 {
@@ -296,15 +320,7 @@ static int32_t wait_finger(handle *h, int32_t format, int32_t timeout, DPFPDD_CA
             break;
         }
         if (finger_present(h->reader)) {
-            unsigned char *frame = malloc(SENSOR_WIDTH * SENSOR_HEIGHT);
-            if (frame == NULL || read_frame(h->reader, frame) != 0) {
-                rc = DP_DEVICE_FAILURE;
-            } else {
-                int score = frame_score(frame);
-                write_record(format, frame, score, out);
-                fill_result(result, 1, QUALITY_GOOD, score);
-            }
-            free(frame);
+            rc = take_frame(h, format, 1, result, out);
             break;
         }
         clock_gettime(CLOCK_REALTIME, &now);
@@ -573,23 +589,8 @@ int32_t dpfpdd_get_stream_image(void *dev, DPFPDD_CAPTURE_PARAM *parms, DPFPDD_C
     int32_t rc = h != NULL && !h->streaming ? DP_FAILURE : check_capture(h, parms, size, data);
     if (rc == DP_SUCCESS && result == NULL)
         rc = DP_INVALID_PARAMETER;
-    if (rc == DP_SUCCESS) {
-        unsigned char *frame = malloc(SENSOR_WIDTH * SENSOR_HEIGHT);
-        int finger = finger_present(h->reader);
-        if (frame == NULL) {
-            rc = DP_FAILURE;
-        } else if (finger && read_frame(h->reader, frame) != 0) {
-            rc = DP_DEVICE_FAILURE;
-        } else {
-            if (!finger)
-                memset(frame, 255, SENSOR_WIDTH * SENSOR_HEIGHT);
-            int score = finger ? frame_score(frame) : 0;
-            write_record(parms->image_fmt, frame, score, data);
-            fill_result(result, finger, finger ? QUALITY_GOOD : QUALITY_NO_FINGER, score);
-            *size = record_size(parms->image_fmt);
-        }
-        free(frame);
-    }
+    if (rc == DP_SUCCESS && (rc = take_frame(h, parms->image_fmt, finger_present(h->reader), result, data)) == DP_SUCCESS)
+        *size = record_size(parms->image_fmt);
     pthread_mutex_unlock(&lock);
     return rc;
 }
