@@ -115,7 +115,7 @@ namespace DPUruNet
                 // ANSI otherwise. Every later entry must match it.
                 Constants.Formats.Fmd formatGallery = Constants.Formats.Fmd.ANSI;
                 int galleryCount = 0;
-                int invalidGalleryIndex = 0;
+                int invalidGalleryIndex = -1;
                 foreach (Fmd f in fmds)
                 {
                     if (galleryCount == 0 && f != null)
@@ -125,24 +125,25 @@ namespace DPUruNet
                     // A null entry or one with a different format marks where the usable gallery
                     // ends. A valid entry after a recorded invalid one throws, so invalid entries
                     // are tolerated only as a trailing run. For example, [A, A, null] gives
-                    // galleryCount 2.
+                    // galleryCount 2, and [null, A] throws.
                     if (f == null || formatGallery != f.Format)
                     {
-                        if (invalidGalleryIndex == 0)
+                        if (invalidGalleryIndex < 0)
                         {
                             invalidGalleryIndex = galleryCount;
                         }
                     }
                     else
                     {
-                        if (invalidGalleryIndex > 0)
+                        if (invalidGalleryIndex >= 0)
                         {
+                            Marshal.FreeHGlobal(probepointer);
                             throw new SDKException(Constants.ResultCode.DP_INVALID_PARAMETER, "A null was found within the array of FMDs.", new ArgumentNullException());
                         }
                     }
                     ++galleryCount;
                 }
-                if (invalidGalleryIndex > 0)
+                if (invalidGalleryIndex >= 0)
                 {
                     // Trims the gallery to the entries before the first recorded invalid one.
                     galleryCount = invalidGalleryIndex;

@@ -102,7 +102,7 @@ namespace DPUruNet
                                 rc2 = NativeMethods.dpfj_create_enrollment_fmd(outFmdPtr, ref outFmdLength);
                             }
                             //trace the result
-                            tracer.TraceResult((int)rc);
+                            tracer.TraceResult((int)rc2);
                             //verify if process was successful
                             if (!rc2.Equals(ResultCode.DP_SUCCESS))
                             {

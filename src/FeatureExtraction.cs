@@ -103,15 +103,15 @@ namespace DPUruNet
 
                 try
                 {
+                    //initialize the SDK before its first call
+                    NativeMethods.SetDllDirectory();
+
                     //create candidate array using 0x00 hack
                     rc = NativeMethods.dpfj_create_fmd_from_raw(rawPtr,
                         rawImageData.Length, width, height, resolution, fingerPosition, CbeffId, formatOut, IntPtr.Zero, ref candidate_fmd_bytes_length);
 
                     //trace the result
                     tracer.TraceResult((int)rc);
-
-                    //intialize the SDK step2
-                    NativeMethods.SetDllDirectory();
 
                     //check if extraction succeeded
                     if (rc.Equals(ResultCode.DP_MORE_DATA) && candidate_fmd_bytes_length > 0)

@@ -232,6 +232,10 @@ namespace DPUruNet
 
             private DPFJ_Fid_VIEW_PARAMS m_viewHeader;
             /// <summary>
+            /// Bits per pixel of the record the view belongs to; the view header has no depth.
+            /// </summary>
+            private int m_depth;
+            /// <summary>
             /// View data byte array.
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
@@ -273,7 +277,7 @@ namespace DPUruNet
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public int Depth { get { return (int)m_viewHeader.quality; } }
+            public int Depth { get { return m_depth; } }
 
             /// <summary>
             /// Gets the Fiv finger position.
@@ -311,6 +315,17 @@ namespace DPUruNet
                 // The header has to be read first, because data_length sets the size of the raw
                 // image.
                 m_rawImage = GetRawImageData(bytes, (int)m_viewHeader.data_length);
+            }
+
+            /// <summary>
+            /// View constructor for a view of a record with the given bits per pixel.
+            /// </summary>
+            /// <param name="bytes">view data byte array</param>
+            /// <param name="depth">bits per pixel from the record header</param>
+            internal Fiv(byte[] bytes, int depth)
+                : this(bytes)
+            {
+                m_depth = depth;
             }
 
             /// <summary>
@@ -378,7 +393,7 @@ namespace DPUruNet
 
                     // Each view is copied out whole, header included, because Fiv expects its
                     // bytes to start at the view header.
-                    m_views.Add(new Fiv(GetView(m_bytes, offset, (int)viewHeader.data_length)));
+                    m_views.Add(new Fiv(GetView(m_bytes, offset, (int)viewHeader.data_length), m_header.bpp));
                 }
             }
         }

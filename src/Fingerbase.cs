@@ -124,11 +124,10 @@ namespace DPUruNet
             if (bytes == null || bytes.Length == 0 || !Enum.IsDefined(typeof(Constants.Formats.Fid), format) && !Enum.IsDefined(typeof(Constants.Formats.Fmd), format))
                 return Constants.ResultCode.DP_INVALID_PARAMETER;
             
-            // A version is compared by removing the dots and reading the digits as one number, so
-            // "1.0.0" becomes 100. "1.2.10" becomes 1210, so parts with different digit counts do
-            // not compare part by part. A non-numeric version throws FormatException instead of
-            // returning a code.
-            if (string.IsNullOrEmpty(version) || long.Parse(version.Replace(".", string.Empty)) < long.Parse("1.0.0".Replace(".", string.Empty)))
+            // A version is compared part by part with 1.0, so "2.0" and "1.2.10" pass and "0.9.9"
+            // does not. A version that does not read as one returns the same code.
+            global::System.Version parsed;
+            if (string.IsNullOrEmpty(version) || !global::System.Version.TryParse(version.Contains(".") ? version : version + ".0", out parsed) || parsed < new global::System.Version(1, 0))
                 return Constants.ResultCode.DP_VERSION_INCOMPATIBILITY;
             
             return Constants.ResultCode.DP_SUCCESS;

@@ -44,11 +44,11 @@ namespace DPUruNet
                     return new DataResult<Fmd>(Constants.ResultCode.DP_SUCCESS, new Fmd(fmdIn, (int)formatOut, "1.0.0"));
 
                 rgbFmdIn = PointerUtilities.GetDataIntPtr(fmdIn);
+                NativeMethods.SetDllDirectory();
 
                 // Sizing call. With no output buffer the library returns DP_MORE_DATA and sets
                 // capacity to the required length.
                 retCode = NativeMethods.dpfj_fmd_convert(formatIn, rgbFmdIn, fmdIn.Length, formatOut, IntPtr.Zero, ref capacity);
-                NativeMethods.SetDllDirectory();
 
                 // Any other result, or a zero capacity, ends the import here. rgbFmdIn is freed on
                 // this path because the finally block below is not yet active.

@@ -36,6 +36,7 @@ namespace DPUruNet
             // The description is also sent as a NUL-terminated UTF-8 string.
             IntPtr descriptionPointer = PointerUtilities.GetDataIntPtr(Encoding.UTF8.GetBytes(string.Format("{0}\0", description)));
             NativeMethods.dpfpdd_trace(context, descriptionPointer);
+            Marshal.FreeHGlobal(descriptionPointer);
         }
 
         internal void TraceError(int error)
@@ -56,9 +57,14 @@ namespace DPUruNet
 		public void Dispose()
 		{
             // Ends the native trace before freeing the name buffer that the context was started
-            // with.
+            // with. A second call finds the name buffer gone and does nothing.
+            if (namePointer == IntPtr.Zero)
+            {
+                return;
+            }
             NativeMethods.dpfpdd_trace_dispose(context);
             Marshal.FreeHGlobal(namePointer);
+            namePointer = IntPtr.Zero;
 		}
 	}
 }

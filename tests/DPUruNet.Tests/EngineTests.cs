@@ -109,6 +109,7 @@ namespace DPUruNet.Tests
             Assert.Equal(ResultCode.DP_SUCCESS, found.ResultCode);
             Assert.Equal(new[] { 2, 0 }, Assert.Single(found.Indexes));
             Assert.Equal(ResultCode.DP_INVALID_PARAMETER, Comparison.Identify(gallery[0], 0, gallery, Threshold, 0).ResultCode);
+            Assert.Throws<SDKException>(() => Comparison.Identify(gallery[0], 0, new[] { null, gallery[0] }, Threshold, 2));
         }
 
         [Fact]

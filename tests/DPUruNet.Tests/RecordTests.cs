@@ -26,6 +26,7 @@ namespace DPUruNet.Tests
             Assert.Equal(40, view.Width);
             Assert.Equal(30, view.Height);
             Assert.Equal(2, view.FingerPosition);
+            Assert.Equal(8, view.Depth);
             Assert.Equal(pixels, view.RawImage);
         }
 
@@ -109,6 +110,10 @@ namespace DPUruNet.Tests
             {
                 stream.Seek(before, SeekOrigin.Begin);
                 Assert.Contains("Fid::DeserializeXml: ", new StreamReader(stream).ReadToEnd());
+            }
+            using (Tracer twice = new Tracer("Trace::Twice"))
+            {
+                twice.Dispose();
             }
         }
     }
