@@ -473,9 +473,9 @@ namespace DPUruNet
 
                 // The name is passed to the native open call as a NUL-terminated UTF-8 string in
                 // unmanaged memory.
-                IntPtr name = global::System.Runtime.InteropServices.Marshal.AllocHGlobal(global::System.Text.Encoding.UTF8.GetByteCount(m_description.Name) + 1);
-
                 byte[] nameArray = global::System.Text.Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name.Substring(0, m_description.Name.Length)));
+                IntPtr name = global::System.Runtime.InteropServices.Marshal.AllocHGlobal(nameArray.Length);
+
                 Marshal.Copy(nameArray, 0, name, nameArray.Length);
 
                 Constants.ResultCode result = NativeMethods.DpfpddOpenExt(name, priority, ref m_handle);
