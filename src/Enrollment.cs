@@ -84,7 +84,7 @@ namespace DPUruNet
                         } 
                     }
                     //verify if set was added to successfully
-                    if ((int)rc == 0)
+                    if (rc.Equals(ResultCode.DP_SUCCESS))
                     {
                         //create a pointer for outFMD
                         IntPtr outFmdPtr = IntPtr.Zero;

@@ -152,7 +152,7 @@ namespace DPUruNet
         /// Only the ANSI code is tested. Any other format is treated as ISO, with the shorter
         /// 32-byte header.
         /// </summary>
-        const int DPFJ_FID_ANSI_381_2004 = 1770497;
+        const int DPFJ_FID_ANSI_381_2004 = (int)Constants.Formats.Fid.ANSI;
         const int DPFJ_Fid_ANSI_381_2004_RECORD_HEADER_LENGTH = 36;
         const int DPFJ_Fid_ISO_19794_4_2005_RECORD_HEADER_LENGTH = 32;
         /// <summary>

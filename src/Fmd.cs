@@ -72,10 +72,10 @@ namespace DPUruNet
         public Fmd(byte[] bytes, int format, string version) 
             : base(bytes, format, version)
         {
-            // Format values of 2 or less skip header and view parsing, so Views stays null and the
-            // header properties all read zero for such records.
+            // Format values up to DP_VERIFICATION skip header and view parsing, so Views stays null
+            // and the header properties all read zero for such records.
             try { 
-            if (format > 2)
+            if (format > (int)Constants.Formats.Fmd.DP_VERIFICATION)
             {
                 m_header = GetHeader(bytes, format);
                 m_views = new List<Fmv>();
@@ -175,8 +175,8 @@ namespace DPUruNet
         /// Format codes compared against the format argument; they pick which header layout is
         /// used.
         /// </summary>
-        const int DPFJ_FMD_ANSI_378_2004 = 1769473;
-        const int DPFJ_FMD_ISO_19794_2_2005 = 16842753;
+        const int DPFJ_FMD_ANSI_378_2004 = (int)Constants.Formats.Fmd.ANSI;
+        const int DPFJ_FMD_ISO_19794_2_2005 = (int)Constants.Formats.Fmd.ISO;
         /// <summary>
         /// The ANSI record header is 2 bytes longer than the ISO one because its record length
         /// field is shorter and it carries a CBEFF id.
@@ -311,10 +311,10 @@ namespace DPUruNet
                 // The 2-byte extended block length sits directly after the minutiae. With 3
                 // minutiae it is read at offset 4 + 18 = 22.
                 viewHeader.ext_block_length =
-                    readBytes(viewBytes, (4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
+                    readBytes(viewBytes, (DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
                 viewHeader.ext_block = new byte[viewHeader.ext_block_length];
                 // The extended block data starts after its 2-byte length field.
-                Buffer.BlockCopy(viewBytes, (int)(4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2),
+                Buffer.BlockCopy(viewBytes, (int)(DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2),
                     viewHeader.ext_block, 0, (int)viewHeader.ext_block_length);
                 return viewHeader;
             }
@@ -358,9 +358,9 @@ namespace DPUruNet
             viewHeader.quality = readBytes(viewBytes, (tempOffset + 2), 1);
             viewHeader.minutia_cnt = readBytes(viewBytes, (tempOffset + 3), 1);
             viewHeader.ext_block_length = 
-                readBytes(viewBytes, (tempOffset + 4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
+                readBytes(viewBytes, (tempOffset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
             viewHeader.ext_block = new byte[viewHeader.ext_block_length];
-            Buffer.BlockCopy(viewBytes, (int)(tempOffset + 4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2), 
+            Buffer.BlockCopy(viewBytes, (int)(tempOffset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2), 
                 viewHeader.ext_block, 0, (int)viewHeader.ext_block_length);
             return viewHeader;
         }
