@@ -117,7 +117,7 @@ namespace DPUruNet
                     if (rc.Equals(ResultCode.DP_MORE_DATA) && candidate_fmd_bytes_length > 0)
                     {
                         //if it is reinitialize with correct data length
-                        allocedFmd = PointerUtilities.GetEmptyDataIntPtr((int)candidate_fmd_bytes_length);
+                        allocedFmd = PointerUtilities.GetEmptyDataIntPtr(candidate_fmd_bytes_length);
                     }
                     else
                     {

@@ -95,52 +95,52 @@ namespace DPUruNet
         /// Get the fingerprint image identifier.
         /// </summary>
         [XmlIgnore]
-        public int CbeffId { get { return (int)m_header.cbeff_id; } }
+        public int CbeffId { get { return m_header.cbeff_id; } }
         /// <summary>
         /// Get the fingerprint image resolution.
         /// </summary>
         [XmlIgnore]
-        public int Resolution { get { return (int)m_header.scan_res; } }
+        public int Resolution { get { return m_header.scan_res; } }
         /// <summary>
         /// Get the fingerprint image aquisition level.
         /// </summary>
         [XmlIgnore]
-        public int AquisitionLevel { get { return (int)m_header.acquisition_level; } }
+        public int AquisitionLevel { get { return m_header.acquisition_level; } }
         /// <summary>
         /// Get the fingerprint image bits per pixel count.
         /// </summary>
         [XmlIgnore]
-        public int Bpp { get { return (int)m_header.bpp; } }
+        public int Bpp { get { return m_header.bpp; } }
         /// <summary>
         /// Get the fingerprint image capture device identifier.
         /// </summary>
         [XmlIgnore]
-        public int CaptureDeviceId { get { return (int)m_header.capture_device_id; } }
+        public int CaptureDeviceId { get { return m_header.capture_device_id; } }
         /// <summary>
         /// Get the fingerprint image compression flag.
         /// </summary>
         [XmlIgnore]
-        public int Compression { get { return (int)m_header.compression; } }
+        public int Compression { get { return m_header.compression; } }
         /// <summary>
         /// Get the number of fingers.
         /// </summary>
         [XmlIgnore]
-        public int FingerCount { get { return (int)m_header.finger_cnt; } }
+        public int FingerCount { get { return m_header.finger_cnt; } }
         /// <summary>
         /// Get the fingerprint image image resolution.
         /// </summary>
         [XmlIgnore]
-        public int ImageResolution { get { return (int)m_header.image_res; } }
+        public int ImageResolution { get { return m_header.image_res; } }
         /// <summary>
         /// Get the scale units flags.
         /// </summary>
         [XmlIgnore]
-        public int ScaleUnits { get { return (int)m_header.scale_units; } }
+        public int ScaleUnits { get { return m_header.scale_units; } }
         /// <summary>
         /// Get the fingerprint image scan resolution.
         /// </summary>
         [XmlIgnore]
-        public int ScanResolution { get { return (int)m_header.scan_res; } }
+        public int ScanResolution { get { return m_header.scan_res; } }
 
         /// <summary>
         /// Get the collection of fingerprint image views with raw image data.
@@ -265,13 +265,13 @@ namespace DPUruNet
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public int Height { get { return (int)m_viewHeader.height; } }
+            public int Height { get { return m_viewHeader.height; } }
             /// <summary>
             /// Gets the Fiv raw image width.
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public int Width { get { return (int)m_viewHeader.width; } }
+            public int Width { get { return m_viewHeader.width; } }
             /// <summary>
             /// Gets the Fiv raw image depth.
             /// </summary>
@@ -284,25 +284,25 @@ namespace DPUruNet
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public int FingerPosition { get { return ((int)m_viewHeader.finger_position); } }
+            public int FingerPosition { get { return m_viewHeader.finger_position; } }
             /// <summary>
             /// Gets the Fiv impression type.
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public Constants.ImpressionType ImpressionType { get { return ((Constants.ImpressionType)m_viewHeader.impression_type); } }
+            public Constants.ImpressionType ImpressionType { get { return m_viewHeader.impression_type; } }
             /// <summary>
             /// Gets the Fiv view count.
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public int ViewCount { get { return ((int)m_viewHeader.view_cnt); } }
+            public int ViewCount { get { return m_viewHeader.view_cnt; } }
             /// <summary>
             /// Gets the Fiv view number.
             /// </summary>
             /// <remarks>The use of this property is prohibited.</remarks>
             [XmlIgnore]
-            public int ViewNumber { get { return ((int)m_viewHeader.view_number); } }
+            public int ViewNumber { get { return m_viewHeader.view_number; } }
 
             /// <summary>
             /// View constructor.
@@ -314,7 +314,7 @@ namespace DPUruNet
                 m_viewHeader = GetViewHeader(bytes);
                 // The header has to be read first, because data_length sets the size of the raw
                 // image.
-                m_rawImage = GetRawImageData(bytes, (int)m_viewHeader.data_length);
+                m_rawImage = GetRawImageData(bytes, m_viewHeader.data_length);
             }
 
             /// <summary>
@@ -335,22 +335,21 @@ namespace DPUruNet
             /// <returns>the fingerprint image data view header structure containing the properties</returns>
             private static DPFJ_Fid_VIEW_PARAMS GetViewHeader(byte[] bytes)
             {
-                byte[] viewBytes = bytes;
                 var viewHeader = new DPFJ_Fid_VIEW_PARAMS();
 
                 // The 4-byte length covers the view header as well as the pixels.
-                viewHeader.data_length = readBytes(viewBytes, 0, 4);
-                viewHeader.finger_position = readBytes(viewBytes, 4, 1);
-                viewHeader.view_cnt = readBytes(viewBytes, 5, 1);
-                viewHeader.view_number = readBytes(viewBytes, 6, 1);
-                viewHeader.quality = readBytes(viewBytes, 7, 1);
-                viewHeader.impression_type = (Constants.ImpressionType)readBytes(viewBytes, 8, 1);
-                viewHeader.width = readBytes(viewBytes, 9, 2);
-                viewHeader.height = readBytes(viewBytes, 11, 2);
+                viewHeader.data_length = readBytes(bytes, 0, 4);
+                viewHeader.finger_position = readBytes(bytes, 4, 1);
+                viewHeader.view_cnt = readBytes(bytes, 5, 1);
+                viewHeader.view_number = readBytes(bytes, 6, 1);
+                viewHeader.quality = readBytes(bytes, 7, 1);
+                viewHeader.impression_type = (Constants.ImpressionType)readBytes(bytes, 8, 1);
+                viewHeader.width = readBytes(bytes, 9, 2);
+                viewHeader.height = readBytes(bytes, 11, 2);
                 // Only the first 14 header bytes are copied into view_data; the rest of the array
                 // stays zero.
                 viewHeader.view_data = new byte[viewHeader.data_length];
-                Buffer.BlockCopy(viewBytes, 0, viewHeader.view_data, 0, (int)DPFJ_Fid_ANSI_ISO_VIEW_HEADER_LENGTH);
+                Buffer.BlockCopy(bytes, 0, viewHeader.view_data, 0, DPFJ_Fid_ANSI_ISO_VIEW_HEADER_LENGTH);
                 return viewHeader;
             }
 
@@ -388,12 +387,12 @@ namespace DPUruNet
                 // READ VIEWS
                 for (int viewReadIndex = 0; viewReadIndex < viewHeader.view_cnt; viewReadIndex++)
                 {
-                    offset = GetViewOffset(m_bytes, m_format, (int)viewReadIndex);
+                    offset = GetViewOffset(m_bytes, m_format, viewReadIndex);
                     viewHeader = GetViewHeader(m_bytes, offset);
 
                     // Each view is copied out whole, header included, because Fiv expects its
                     // bytes to start at the view header.
-                    m_views.Add(new Fiv(GetView(m_bytes, offset, (int)viewHeader.data_length), m_header.bpp));
+                    m_views.Add(new Fiv(GetView(m_bytes, offset, viewHeader.data_length), m_header.bpp));
                 }
             }
         }
@@ -473,22 +472,20 @@ namespace DPUruNet
         /// <returns>the fingerprint image data view header structure containing the properties</returns>
         private static DPFJ_Fid_VIEW_PARAMS GetViewHeader(byte[] bytes, int offset)
         {
-            byte[] viewBytes = bytes;
-
             var viewHeader = new DPFJ_Fid_VIEW_PARAMS();
 
-            viewHeader.data_length = readBytes(viewBytes, offset, 4);
-            viewHeader.finger_position = readBytes(viewBytes, (offset + 4), 1);
-            viewHeader.view_cnt = readBytes(viewBytes, (offset + 5), 1);
-            viewHeader.view_number = readBytes(viewBytes, (offset + 6), 1);
-            viewHeader.quality = readBytes(viewBytes, (offset + 7), 1);
-            viewHeader.impression_type = readBytes(viewBytes, (offset + 8), 1);
-            viewHeader.width = readBytes(viewBytes, (offset + 9), 2);
-            viewHeader.height = readBytes(viewBytes, (offset + 11), 2);
+            viewHeader.data_length = readBytes(bytes, offset, 4);
+            viewHeader.finger_position = readBytes(bytes, (offset + 4), 1);
+            viewHeader.view_cnt = readBytes(bytes, (offset + 5), 1);
+            viewHeader.view_number = readBytes(bytes, (offset + 6), 1);
+            viewHeader.quality = readBytes(bytes, (offset + 7), 1);
+            viewHeader.impression_type = readBytes(bytes, (offset + 8), 1);
+            viewHeader.width = readBytes(bytes, (offset + 9), 2);
+            viewHeader.height = readBytes(bytes, (offset + 11), 2);
             viewHeader.view_data = new byte[viewHeader.data_length];
             // Pixel data is copied starting after the 14-byte view header.
-            Buffer.BlockCopy(viewBytes, (int)(offset + DPFJ_Fid_ANSI_ISO_VIEW_HEADER_LENGTH),
-                viewHeader.view_data, 0, (int)(viewHeader.data_length - DPFJ_Fid_ANSI_ISO_VIEW_HEADER_LENGTH));
+            Buffer.BlockCopy(bytes, offset + DPFJ_Fid_ANSI_ISO_VIEW_HEADER_LENGTH,
+                viewHeader.view_data, 0, viewHeader.data_length - DPFJ_Fid_ANSI_ISO_VIEW_HEADER_LENGTH);
 
             return viewHeader;
         }
@@ -501,9 +498,8 @@ namespace DPUruNet
         /// <returns>the index with the offset to the first view, excluding the header</returns>
         private static int GetViewOffset(byte[] bytes, int format, int index)
         {
-            byte[] viewBytes = bytes;
             // The record length is read at byte 10 for both ANSI and ISO.
-            int record_length = readBytes(viewBytes, 10, 4);
+            int record_length = readBytes(bytes, 10, 4);
 
             int offset = (DPFJ_FID_ANSI_381_2004 == format) ? 
                 DPFJ_Fid_ANSI_381_2004_RECORD_HEADER_LENGTH : DPFJ_Fid_ISO_19794_4_2005_RECORD_HEADER_LENGTH;
@@ -515,7 +511,7 @@ namespace DPUruNet
                 }
                 // Each view's 4-byte length is its full size, so adding it moves to the start of
                 // the next view.
-                offset += (int)readBytes(viewBytes, offset, 4);
+                offset += readBytes(bytes, offset, 4);
             }
             // An offset past the record end is returned as 0, which points back at the record
             // header.
@@ -533,26 +529,24 @@ namespace DPUruNet
         /// <returns>the fingerprint image data record header object extracted from bytes</returns>
         private static DPFJ_Fid_RECORD_PARAMS GetHeader(byte[] bytes, int format)
         {
-            byte[] recordBytes = bytes;
-            int offset = 0;
             var recordHeader = new DPFJ_Fid_RECORD_PARAMS();
 
-            recordHeader.record_length = readBytes(recordBytes, (offset + 10), 4);
+            recordHeader.record_length = readBytes(bytes, 10, 4);
             // For ANSI, fields after the CBEFF id shift by the 4 extra header bytes (36 − 32).
             int anOffset = (DPFJ_FID_ANSI_381_2004 == format) ?
                 DPFJ_Fid_ANSI_381_2004_RECORD_HEADER_LENGTH - DPFJ_Fid_ISO_19794_4_2005_RECORD_HEADER_LENGTH : 0;
             // Only ANSI records carry a CBEFF id; ISO records report 0.
-            recordHeader.cbeff_id = (DPFJ_FID_ANSI_381_2004 == format) ? readBytes(recordBytes, (offset + 14), 4): 0;
-            recordHeader.capture_device_id = readBytes(recordBytes, (offset + 14 + anOffset), 2);
-            recordHeader.acquisition_level = readBytes(recordBytes, (offset + 16 + anOffset), 2);
-            recordHeader.finger_cnt = readBytes(recordBytes, (offset + 18 + anOffset), 1);
-            recordHeader.scale_units = readBytes(recordBytes, (offset + 19 + anOffset), 1);
-            recordHeader.scan_res = readBytes(recordBytes, (offset + 20 + anOffset), 2);
+            recordHeader.cbeff_id = (DPFJ_FID_ANSI_381_2004 == format) ? readBytes(bytes, 14, 4): 0;
+            recordHeader.capture_device_id = readBytes(bytes, 14 + anOffset, 2);
+            recordHeader.acquisition_level = readBytes(bytes, 16 + anOffset, 2);
+            recordHeader.finger_cnt = readBytes(bytes, 18 + anOffset, 1);
+            recordHeader.scale_units = readBytes(bytes, 19 + anOffset, 1);
+            recordHeader.scan_res = readBytes(bytes, 20 + anOffset, 2);
             // The image resolution is read 4 bytes after the scan resolution, skipping the 2-byte
             // field between them.
-            recordHeader.image_res = readBytes(recordBytes, (offset + 24 + anOffset), 2);
-            recordHeader.bpp = readBytes(recordBytes, (offset + 28 + anOffset), 1);
-            recordHeader.compression = readBytes(recordBytes, (offset + 29 + anOffset), 1);
+            recordHeader.image_res = readBytes(bytes, 24 + anOffset, 2);
+            recordHeader.bpp = readBytes(bytes, 28 + anOffset, 1);
+            recordHeader.compression = readBytes(bytes, 29 + anOffset, 1);
             return recordHeader;
         }
 
@@ -564,10 +558,10 @@ namespace DPUruNet
         private static byte[] GetHeader2(byte[] bytes, int format)
         {
             // HEADER ARRAY
-            byte[] recordBytes = new byte[(int)((DPFJ_FID_ANSI_381_2004 == format)? 
-                DPFJ_Fid_ANSI_381_2004_RECORD_HEADER_LENGTH : DPFJ_Fid_ISO_19794_4_2005_RECORD_HEADER_LENGTH)];
+            byte[] recordBytes = new byte[(DPFJ_FID_ANSI_381_2004 == format)? 
+                DPFJ_Fid_ANSI_381_2004_RECORD_HEADER_LENGTH : DPFJ_Fid_ISO_19794_4_2005_RECORD_HEADER_LENGTH];
             // The header size follows the same ANSI-or-ISO rule as GetViewOffset.
-            Buffer.BlockCopy(bytes, 0, recordBytes, 0, (int)recordBytes.Length);
+            Buffer.BlockCopy(bytes, 0, recordBytes, 0, recordBytes.Length);
             return recordBytes;
         }
     }

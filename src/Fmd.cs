@@ -31,13 +31,13 @@ namespace DPUruNet
         /// Meaningful only for Fmd format ISO.
         /// </remarks>
         [XmlIgnore]
-        public int Width { get { return (int)m_header.width; } }
+        public int Width { get { return m_header.width; } }
 
         /// <summary>
         /// Get the number of views in the fingerprint minutiae data.
         /// </summary>
         [XmlIgnore]
-        public int ViewCount { get { return (int)m_header.view_cnt; } }
+        public int ViewCount { get { return m_header.view_cnt; } }
         /// <summary>
         /// Get the fingerprint minutiae data height.
         /// </summary>
@@ -45,18 +45,18 @@ namespace DPUruNet
         /// Meaningful only for Fmd format ISO.
         /// </remarks>
         [XmlIgnore]
-        public int Height { get { return (int)m_header.height; } }
+        public int Height { get { return m_header.height; } }
 
         /// <summary>
         /// Get the sensor device identifier.
         /// </summary>
         [XmlIgnore]
-        public int CaptureEquipmentIds { get { return (int)m_header.capture_equipment_id; } }
+        public int CaptureEquipmentIds { get { return m_header.capture_equipment_id; } }
         /// <summary>
         /// Get the sensor compliance to the stated device identifier.
         /// </summary>
         [XmlIgnore]
-        public int CaptureEquipmentComp { get { return (int)m_header.capture_equipment_comp; } }
+        public int CaptureEquipmentComp { get { return m_header.capture_equipment_comp; } }
         /// <summary>
         /// Get the collection of fingerprint image views with raw image data.
         /// </summary>
@@ -166,8 +166,8 @@ namespace DPUruNet
                 // 6 × minutiae + ext + 2, so 10 minutiae and no extended data give 66 bytes.
                 m_views.Add(new Fmd.Fmv(GetView(m_bytes,
                     offset,
-                    (int)tmpViewHeader.minutia_cnt,
-                    (int)tmpViewHeader.ext_block_length)));
+                    tmpViewHeader.minutia_cnt,
+                    tmpViewHeader.ext_block_length)));
             }
         }
 
@@ -265,22 +265,22 @@ namespace DPUruNet
             /// Get the finger position.
             /// </summary>
             [XmlIgnore]
-            public int FingerPosition { get { return ((int)m_viewHeader.finger_position); } }
+            public int FingerPosition { get { return m_viewHeader.finger_position; } }
             /// <summary>
             /// Get the number of minutiae points.
             /// </summary>
             [XmlIgnore]
-            public int MinutiaeCount { get { return ((int)m_viewHeader.minutia_cnt); } }
+            public int MinutiaeCount { get { return m_viewHeader.minutia_cnt; } }
             /// <summary>
             /// Get the finger image view quality.
             /// </summary>
             [XmlIgnore]
-            public int Quality { get { return ((int)m_viewHeader.quality); } }
+            public int Quality { get { return m_viewHeader.quality; } }
             /// <summary>
             /// Get the finger image view number.
             /// </summary>
             [XmlIgnore]
-            public int ViewNumber { get { return ((int)m_viewHeader.view_number); } }
+            public int ViewNumber { get { return m_viewHeader.view_number; } }
 
             /// <summary>
             /// The bytes must start at a view header and hold the whole view up to and past the
@@ -299,23 +299,22 @@ namespace DPUruNet
             /// <returns></returns>
             private static DPFJ_Fmd_VIEW_PARAMS GetViewHeader(byte[] bytes)
             {
-                byte[] viewBytes = bytes;
                 var viewHeader = new DPFJ_Fmd_VIEW_PARAMS();
-                viewHeader.finger_position = readBytes(viewBytes, 0, 1);
+                viewHeader.finger_position = readBytes(bytes, 0, 1);
                 // The view number is the high nibble and the impression type is the low nibble of
                 // the same byte. For 0x21 that gives view 2 and impression type 1.
-                viewHeader.view_number = (readBytes(viewBytes, 1, 1) >> 4) & 0xf;
-                viewHeader.impression_type = readBytes(viewBytes, 1, 1) & 0xf;
-                viewHeader.quality = readBytes(viewBytes, 2, 1);
-                viewHeader.minutia_cnt = readBytes(viewBytes, 3, 1);
+                viewHeader.view_number = (readBytes(bytes, 1, 1) >> 4) & 0xf;
+                viewHeader.impression_type = readBytes(bytes, 1, 1) & 0xf;
+                viewHeader.quality = readBytes(bytes, 2, 1);
+                viewHeader.minutia_cnt = readBytes(bytes, 3, 1);
                 // The 2-byte extended block length sits directly after the minutiae. With 3
                 // minutiae it is read at offset 4 + 18 = 22.
                 viewHeader.ext_block_length =
-                    readBytes(viewBytes, (DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
+                    readBytes(bytes, (DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
                 viewHeader.ext_block = new byte[viewHeader.ext_block_length];
                 // The extended block data starts after its 2-byte length field.
-                Buffer.BlockCopy(viewBytes, (int)(DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2),
-                    viewHeader.ext_block, 0, (int)viewHeader.ext_block_length);
+                Buffer.BlockCopy(bytes, DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2,
+                    viewHeader.ext_block, 0, viewHeader.ext_block_length);
                 return viewHeader;
             }
 
@@ -346,22 +345,20 @@ namespace DPUruNet
         /// <returns></returns>
         private static DPFJ_Fmd_VIEW_PARAMS GetViewHeader(byte[] bytes, int format, int offset)
         {
-            byte[] viewBytes = bytes;
             var viewHeader = new DPFJ_Fmd_VIEW_PARAMS();
 
             // All fields below are read relative to the start of the view within the whole record.
-            int tempOffset = 0 + offset;
 
-            viewHeader.finger_position = readBytes(viewBytes, tempOffset, 1);
-            viewHeader.view_number = (readBytes(viewBytes, (tempOffset + 1), 1) >> 4) & 0xf;
-            viewHeader.impression_type = readBytes(viewBytes, (tempOffset + 1), 1) & 0xf;
-            viewHeader.quality = readBytes(viewBytes, (tempOffset + 2), 1);
-            viewHeader.minutia_cnt = readBytes(viewBytes, (tempOffset + 3), 1);
+            viewHeader.finger_position = readBytes(bytes, offset, 1);
+            viewHeader.view_number = (readBytes(bytes, (offset + 1), 1) >> 4) & 0xf;
+            viewHeader.impression_type = readBytes(bytes, (offset + 1), 1) & 0xf;
+            viewHeader.quality = readBytes(bytes, (offset + 2), 1);
+            viewHeader.minutia_cnt = readBytes(bytes, (offset + 3), 1);
             viewHeader.ext_block_length = 
-                readBytes(viewBytes, (tempOffset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
+                readBytes(bytes, (offset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
             viewHeader.ext_block = new byte[viewHeader.ext_block_length];
-            Buffer.BlockCopy(viewBytes, (int)(tempOffset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2), 
-                viewHeader.ext_block, 0, (int)viewHeader.ext_block_length);
+            Buffer.BlockCopy(bytes, offset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2, 
+                viewHeader.ext_block, 0, viewHeader.ext_block_length);
             return viewHeader;
         }
 
@@ -391,14 +388,11 @@ namespace DPUruNet
         /// <returns>offset to the first view</returns>
         private static int GetViewOffset(byte[] bytes, int format, int index)
         {
-            byte[] viewBytes = bytes;
-            DPFJ_Fmd_RECORD_PARAMS recordHeader = new DPFJ_Fmd_RECORD_PARAMS();
-            recordHeader = GetHeader(bytes, format);
-            int offset = 0;
+            DPFJ_Fmd_RECORD_PARAMS recordHeader = GetHeader(bytes, format);
             // Asking for an index past the view count returns 0, which is not a valid view
             // position.
             if (index >= recordHeader.view_cnt){
-            return offset;
+            return 0;
             }
             int viewOffset = DPFJ_Fmd_ISO_19794_2_2005_RECORD_HEADER_LENGTH;
             if (DPFJ_FMD_ANSI_378_2004 == format){
@@ -420,11 +414,11 @@ namespace DPUruNet
                 }
                 // Skip the view header and the minutiae, using the minutiae count byte at offset 3
                 // of the view.
-                viewOffset += (int)(readBytes(viewBytes, (offset + viewOffset + 3), 1) * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) +
+                viewOffset += (readBytes(bytes, (viewOffset + 3), 1) * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) +
                     DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH;
                 // Skip the extended block plus its 2-byte length field, which is read at the
                 // position just reached.
-                viewOffset += (int)readBytes(viewBytes, (offset + viewOffset), 2) + (2);
+                viewOffset += readBytes(bytes, viewOffset, 2) + (2);
             }
             // An offset at or past the record end is reported as 0 to mean that no view was found.
             if (viewOffset >= recordHeader.record_length)
@@ -441,30 +435,28 @@ namespace DPUruNet
         /// <returns>the fingerprint minutiae data record header object extracted from bytes</returns>
         private static DPFJ_Fmd_RECORD_PARAMS GetHeader(byte[] bytes, int format)
         {
-            byte[] recordBytes = bytes;
-            int offset = 0;
             var recordHeader = new DPFJ_Fmd_RECORD_PARAMS();
 
             int anOffset = 0;
             if (DPFJ_FMD_ANSI_378_2004 == format)
             {
                 //large data extension  
-                recordHeader.record_length = readBytes(recordBytes, (offset + 8), 2);
-                recordHeader.cbeff_id = readBytes(recordBytes, (offset + 10), 4);
+                recordHeader.record_length = readBytes(bytes, 8, 2);
+                recordHeader.cbeff_id = readBytes(bytes, 10, 4);
                 anOffset = 2;
                 // A zero 2-byte length marks the ANSI large-record form. The length then moves to
                 // a 4-byte field and every later field shifts by 4 more bytes (anOffset goes from
                 // 2 to 6).
                 if (0 == recordHeader.record_length) //large data extension check
                 {
-                    recordHeader.record_length = readBytes(recordBytes, (offset + 10), 4);
-                    recordHeader.cbeff_id = readBytes(recordBytes, (offset + 14), 4);
+                    recordHeader.record_length = readBytes(bytes, 10, 4);
+                    recordHeader.cbeff_id = readBytes(bytes, 14, 4);
                     anOffset = 6;
                 }
             }
             else if (DPFJ_FMD_ISO_19794_2_2005 == format)
             {
-                recordHeader.record_length = readBytes(recordBytes, (offset + 8), 4);
+                recordHeader.record_length = readBytes(bytes, 8, 4);
                 recordHeader.cbeff_id = 0;
             }
             else
@@ -475,14 +467,14 @@ namespace DPUruNet
             }
             // The compliance value is the high nibble of the first equipment byte and is kept
             // unshifted, so a byte of 0x80 gives 0x80, not 8.
-            recordHeader.capture_equipment_comp = ((readBytes(recordBytes, (offset + 12 + anOffset), 1) & 0xf0));
+            recordHeader.capture_equipment_comp = ((readBytes(bytes, 12 + anOffset, 1) & 0xf0));
             // The equipment id is the low 12 bits of the same 2-byte field that holds the
             // compliance nibble.
-            recordHeader.capture_equipment_id = ((readBytes(recordBytes, (offset + 12 + anOffset), 2)) & 0xfff);
-            recordHeader.width = (readBytes(recordBytes, (offset + 14 + anOffset), 2));
-            recordHeader.height = (readBytes(recordBytes, (offset + 16 + anOffset), 2));
-            recordHeader.resolution = (readBytes(recordBytes, (offset + 18 + anOffset), 2));
-            recordHeader.view_cnt = readBytes(recordBytes, (offset + 22 + anOffset), 1);
+            recordHeader.capture_equipment_id = ((readBytes(bytes, 12 + anOffset, 2)) & 0xfff);
+            recordHeader.width = (readBytes(bytes, 14 + anOffset, 2));
+            recordHeader.height = (readBytes(bytes, 16 + anOffset, 2));
+            recordHeader.resolution = (readBytes(bytes, 18 + anOffset, 2));
+            recordHeader.view_cnt = readBytes(bytes, 22 + anOffset, 1);
             return recordHeader;
         }
     }

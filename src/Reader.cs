@@ -473,7 +473,7 @@ namespace DPUruNet
 
                 // The name is passed to the native open call as a NUL-terminated UTF-8 string in
                 // unmanaged memory.
-                byte[] nameArray = global::System.Text.Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name.Substring(0, m_description.Name.Length)));
+                byte[] nameArray = global::System.Text.Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name));
                 IntPtr name = global::System.Runtime.InteropServices.Marshal.AllocHGlobal(nameArray.Length);
 
                 Marshal.Copy(nameArray, 0, name, nameArray.Length);
