@@ -210,7 +210,7 @@ namespace DPUruNet
                 int[][] indexes = new int[maxResult][];
                 for (int i = 0; i < maxResult; i++)
                 {
-                    indexes[i] = new int[] { candidates[i].pFmd_idx, candidates[i].pView_idx };
+                    indexes[i] = new int[] { candidates[i].fmd_idx, candidates[i].view_idx };
                 }
 
                 sizes = null;

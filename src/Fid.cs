@@ -555,7 +555,7 @@ namespace DPUruNet
         /// </summary>
         /// <param name="bytes">fingerprint image data byte array</param>
         /// <returns>the fingerprint image data record header object extracted from bytes</returns>
-        private static byte[] GetHeader2(byte[] bytes, int format)
+        private static byte[] GetHeaderBytes(byte[] bytes, int format)
         {
             // HEADER ARRAY
             byte[] recordBytes = new byte[(DPFJ_FID_ANSI_381_2004 == format)? 

@@ -188,7 +188,7 @@ namespace DPUruNet
         /// <summary>
         /// Each minutia takes 6 bytes, and the view header before the minutiae takes 4 bytes.
         /// </summary>
-        private static int DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH = 6;
+        private static int DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH = 6;
 
         /// <summary>
         /// Collection of data and parameters defining the the fingerprint minutiae data record.
@@ -245,7 +245,7 @@ namespace DPUruNet
             }
 
             private static int DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH = 4;
-            private static int DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH = 6;
+            private static int DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH = 6;
 
             private DPFJ_Fmd_VIEW_PARAMS m_viewHeader;
             /// <summary>
@@ -310,10 +310,10 @@ namespace DPUruNet
                 // The 2-byte extended block length sits directly after the minutiae. With 3
                 // minutiae it is read at offset 4 + 18 = 22.
                 viewHeader.ext_block_length =
-                    readBytes(bytes, (DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
+                    readBytes(bytes, (DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH)), 2);
                 viewHeader.ext_block = new byte[viewHeader.ext_block_length];
                 // The extended block data starts after its 2-byte length field.
-                Buffer.BlockCopy(bytes, DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2,
+                Buffer.BlockCopy(bytes, DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH) + 2,
                     viewHeader.ext_block, 0, viewHeader.ext_block_length);
                 return viewHeader;
             }
@@ -329,7 +329,7 @@ namespace DPUruNet
             {
                 // This size leaves out the 2-byte extended length field that GetView includes.
                 byte[] viewBytes = new byte[(DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH +
-                    (minutiaeCount * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) +
+                    (minutiaeCount * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH) +
                     extBlockLength)];
                 Buffer.BlockCopy(bytes, 0, viewBytes, 0, viewBytes.Length);
                 return viewBytes;
@@ -355,9 +355,9 @@ namespace DPUruNet
             viewHeader.quality = readBytes(bytes, (offset + 2), 1);
             viewHeader.minutia_cnt = readBytes(bytes, (offset + 3), 1);
             viewHeader.ext_block_length = 
-                readBytes(bytes, (offset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH)), 2);
+                readBytes(bytes, (offset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH)), 2);
             viewHeader.ext_block = new byte[viewHeader.ext_block_length];
-            Buffer.BlockCopy(bytes, offset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2, 
+            Buffer.BlockCopy(bytes, offset + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH) + 2, 
                 viewHeader.ext_block, 0, viewHeader.ext_block_length);
             return viewHeader;
         }
@@ -373,7 +373,7 @@ namespace DPUruNet
         private static byte[] GetView(byte[] bytes, int offset, int minutiaeCount, int extBlockLength)
         {
             byte[] viewBytes = new byte[(DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + 
-                (minutiaeCount * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) +
+                (minutiaeCount * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH) +
                 extBlockLength + 
                 (2))];
             Buffer.BlockCopy(bytes, offset, viewBytes, 0, viewBytes.Length);
@@ -414,7 +414,7 @@ namespace DPUruNet
                 }
                 // Skip the view header and the minutiae, using the minutiae count byte at offset 3
                 // of the view.
-                viewOffset += (readBytes(bytes, (viewOffset + 3), 1) * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) +
+                viewOffset += (readBytes(bytes, (viewOffset + 3), 1) * DPFJ_Fmd_ANSI_ISO_MINUTIA_LENGTH) +
                     DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH;
                 // Skip the extended block plus its 2-byte length field, which is read at the
                 // position just reached.

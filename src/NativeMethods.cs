@@ -26,11 +26,11 @@ namespace DPUruNet
         /// </summary>
         internal struct DPFJ_CANDIDATE
         {
-            public Int32 pSize;
+            public Int32 size;
 
-            public Int32 pFmd_idx;
+            public Int32 fmd_idx;
 
-            public Int32 pView_idx;
+            public Int32 view_idx;
         };
 
         /// <summary>
@@ -99,10 +99,10 @@ namespace DPUruNet
         internal static extern Constants.ResultCode dpfj_get_processed_data(IntPtr image_data, out Int32 image_size);
 
         [DllImport(@"dpfj.dll")]
-        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_fid(Constants.Formats.Fid fid_type, IntPtr fid, Int32 fid_size, Int32 view_idx, QualityAlgorithm compression_alg, out Int32 nfiq_score);
+        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_fid(Constants.Formats.Fid fid_type, IntPtr fid, Int32 fid_size, Int32 view_idx, QualityAlgorithm nfiq_alg, out Int32 nfiq_score);
 
         [DllImport(@"dpfj.dll")]
-        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_raw(IntPtr image_data, Int32 image_size, Int32 image_width, Int32 image_height, Int32 image_dpi, Int32 image_bpp, QualityAlgorithm compression_alg, out Int32 nfiq_score);
+        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_raw(IntPtr image_data, Int32 image_size, Int32 image_width, Int32 image_height, Int32 image_dpi, Int32 image_bpp, QualityAlgorithm nfiq_alg, out Int32 nfiq_score);
 
         [DllImport(@"dpfj.dll")]
         internal static extern Constants.ResultCode dpfj_select_engine(IntPtr hdev, Constants.EngineType engine);
@@ -115,7 +115,7 @@ namespace DPUruNet
         /// Field order matches the native version record. Changing order or types shifts every
         /// later field.
         /// </summary>
-        internal struct DPFDD_VERSION
+        internal struct DPFPDD_VERSION
         {
             public Int32 size;
 
