@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DPUruNet.Tests
 {
-    /// <summary>The compression jobs, between Compression.Start and Compression.Finish.</summary>
+    /// <summary>Compression and expansion, between Compression.Start and Compression.Finish.</summary>
     public class CompressionTests : IDisposable
     {
         private const int W = Prints.Width, H = Prints.Height;
@@ -77,7 +77,7 @@ namespace DPUruNet.Tests
         }
     }
 
-    /// <summary>The quality jobs.</summary>
+    /// <summary>NFIQ quality of raw images and image records.</summary>
     public class QualityTests
     {
         private const int W = Prints.Width, H = Prints.Height;

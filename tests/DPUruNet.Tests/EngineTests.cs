@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DPUruNet.Tests
 {
-    /// <summary>The engine jobs, on prints captured through the reader stand-in.</summary>
+    /// <summary>The engine operations, on prints captured through the reader stand-in.</summary>
     public class EngineTests : IDisposable
     {
         private const int Threshold = Int32.MaxValue / 100000;

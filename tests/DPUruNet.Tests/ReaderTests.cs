@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DPUruNet.Tests
 {
-    /// <summary>The reader jobs, against the reader stand-in with the two sensors of the test run's settings.</summary>
+    /// <summary>The reader operations, against the reader stand-in with the two sensors of the test run's settings.</summary>
     public class ReaderTests : IDisposable
     {
         private readonly ReaderCollection m_readers;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DPUruNet.Tests
 {
-    /// <summary>The jobs that need no reader or engine: parsing, import and XML of records.</summary>
+    /// <summary>Records without a reader or engine: parsing, import and XML.</summary>
     public class RecordTests
     {
         [Theory]
