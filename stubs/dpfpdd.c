@@ -306,9 +306,8 @@ static int32_t take_frame(handle *h, int32_t format, int finger, DPFPDD_CAPTURE_
  * Waits, with the lock held, until the reader's finger is present, the timeout (ms, -1 forever)
  * passes or a cancel comes, then fills result and, with a finger, the record in out. The caller
  * has marked the capture pending (begin_capture); this ends it.
- * Returns DP_SUCCESS, or DP_DEVICE_FAILURE when the finger's image cannot be read.
+ * Returns DP_SUCCESS, or take_frame's failure.
  */
-
 static int32_t wait_finger(handle *h, int32_t format, int32_t timeout, DPFPDD_CAPTURE_RESULT *result, unsigned char *out)
 {
     struct timespec start, now;
